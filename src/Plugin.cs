@@ -59,8 +59,9 @@ internal class Plugin : BasePlugin {
     public static void InstallHooks() {
       LoadXml();
       Listener = new HttpListener();
-      // The Harmony id includes a fresh GUID, so the listener path differs on each load.
-      Listener.Prefixes.Add($"http://localhost:31257/{Harmony.Id}/");
+      // The Harmony id includes a fresh GUID, so the listener path differs on each load. Its '+'
+      // is replaced, since HttpListener decodes a '+' in the request path to a space.
+      Listener.Prefixes.Add($"http://localhost:31257/{Harmony.Id.Replace('+', '.')}/");
       Listener.Start();
       new Thread(RunFakeHttpServer).Start();
       Harmony.Patch(AccessTools.Method(typeof(UnityWebRequest), nameof(UnityWebRequest.SendWebRequest), Type.EmptyTypes),
