@@ -168,15 +168,19 @@ internal class Plugin : BasePlugin {
     }
 
     private static void RunFakeHttpServer() {
-      // Only checked between requests; GetContext blocks until one arrives or the listener is
-      // closed.
-      while (Listener != null) {
-        // Disposing the response sends the 200 reply with an empty body and closes the connection.
-        using (var response = Listener.GetContext().Response) {
-          response.StatusCode = (int)HttpStatusCode.OK;
-          response.StatusDescription = "Status OK";
+      // Only checked between requests; GetContext blocks until one arrives and throws once the
+      // listener is closed, which ends the thread.
+      try {
+        while (Listener != null) {
+          // Disposing the response sends the 200 reply with an empty body and closes the connection.
+          using (var response = Listener.GetContext().Response) {
+            response.StatusCode = (int)HttpStatusCode.OK;
+            response.StatusDescription = "Status OK";
+          }
+          Thread.Sleep(100);
         }
-        Thread.Sleep(100);
+      }
+      catch {
       }
     }
   }
