@@ -51,6 +51,8 @@ public class PluginTests {
 
   [Fact]
   public void UnloadRemovesTheHookAndStopsTheServer() {
+    // The server thread is still waiting for a request when this Unload closes the listener.
+    Run(Config("<Block suffix=\".json\" />"), () => { });
     string server = null;
     for (var load = 0; load < 2; load++) {
       Run(Config("<Block suffix=\".json\" />"), () => server = Send(Away + "data.json").url);
