@@ -95,11 +95,11 @@ internal class Plugin : BasePlugin {
           Log = Instance.Log;
         }
 
-        foreach (XmlNode node in config.SelectNodes("Open").Cast<XmlNode>()) {
+        foreach (XmlNode node in config.SelectNodes("Open")) {
           AddNode(OpenList, node);
         }
 
-        foreach (XmlNode node in config.SelectNodes("Block").Cast<XmlNode>()) {
+        foreach (XmlNode node in config.SelectNodes("Block")) {
           AddNode(BlockList, node);
         }
       }
